@@ -24,6 +24,7 @@ namespace FarmingTools
         public const string PluginGuid = "zap.farmingtools";
         public const string PluginName = "Farming Tools";
         public const string PluginVersion = "1.0.0";
+        public const Skills.SkillType SkillType = Skills.SkillType.Farming;
 
         /// <summary>The running plugin instance.</summary>
         public static FarmingToolsPlugin Instance { get; private set; }
@@ -65,7 +66,7 @@ namespace FarmingTools
         private void OnDestroy()
         {
             // Harmony is null when Awake threw before creating it.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 }

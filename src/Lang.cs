@@ -46,10 +46,13 @@ namespace FarmingTools
             ("ft_reap_off", "lifted", "gehoben"),
             ("ft_hover_seed", "Seed: {0} ({1})", "Saat: {0} ({1})"),
             ("ft_hover_noseed", "No seed in the hopper", "Keine Saat im Kasten"),
+            ("ft_hover_seedbox", "Seed in the crop box: {0}", "Saat im Erntekasten: {0}"),
+            ("ft_hover_noseedbox", "No seed in the crop box", "Keine Saat im Erntekasten"),
             ("ft_msg_tired", "Too tired to plough.", "Zu erschöpft zum Pflügen."),
             ("ft_msg_ward", "This land is warded.", "Dieses Land ist geschützt."),
             ("ft_msg_boxfull", "The crop box is full.", "Der Erntekasten ist voll."),
             ("ft_msg_noseed", "No seed in the hopper that grows here.", "Keine Saat im Kasten, die hier wächst."),
+            ("ft_msg_noseed_for", "No {0} left in the crop box to sow again.", "Keine {0} mehr im Erntekasten zum Nachsäen."),
             ("ft_msg_noseed_staff", "You carry no seed that grows here.", "Du trägst keine Saat, die hier wächst.")
         };
 

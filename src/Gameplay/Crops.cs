@@ -310,36 +310,9 @@ namespace FarmingTools.Gameplay
         /// </summary>
         public static string WhyNot(FieldCrop crop, ref Vector3 pos, IList<Vector3> fresh = null)
         {
-            if (crop == null)
-                return "no crop";
-            var hm = Heightmap.FindHeightmap(pos);
-            if (hm == null)
-                return "no ground";
-
-            // This writes through the ref, so the caller gets the spot snapped to the ground even
-            // when it is rejected further down.
-            pos.y = ZoneSystem.instance.GetGroundHeight(pos);
-            if (pos.y < ZoneSystem.instance.m_waterLevel - 0.1f)
-                return "under water";
-            // Only cultivated soil takes a seed.
-            if (!SoilGood(hm, pos))
-                return "not cultivated";
-
-            var biome = hm.GetBiome(pos);
-            if (!GrowsIn(crop.Plant, biome, pos))
-                return "wrong biome";
-            // This check applies only when the piece itself limits where it may stand; None means
-            // it has no such limit.
-            if (crop.Piece.m_onlyInBiome != Heightmap.Biome.None && (hm.GetBiome(pos) & crop.Piece.m_onlyInBiome) == 0)
-                return "wrong biome";
-
-            if (!PrivateArea.CheckAccess(pos, 0f, false, false))
-                return "ward";
-            if (Location.IsInsideNoBuildLocation(pos))
-                return "no build zone";
-            // The ray starts 5 cm up so the ground it stands on is not counted as a roof.
-            if (Physics.Raycast(pos + Vector3.up * 0.05f, Vector3.up, 100f, RoofMask))
-                return "no sky";
+            var place = WhyNotHere(crop, ref pos);
+            if (place != null)
+                return place;
 
             if (fresh != null)
             {
@@ -372,6 +345,62 @@ namespace FarmingTools.Gameplay
                     return "too close to " + Utils.GetPrefabName(other != null ? other.gameObject : harvest.gameObject);
             }
 
+            return null;
+        }
+
+        /// <summary>
+        /// The reaper's check before it sows a cut crop back on its own spot: the place checks of WhyNot, but not
+        /// the room of the crops around, which were spaced when the field was laid out. "blocked by ..." while
+        /// something still stands within the crop's grow radius, the cut plant included.
+        /// </summary>
+        public static string WhyNotReplant(FieldCrop crop, ref Vector3 pos)
+        {
+            var place = WhyNotHere(crop, ref pos);
+            if (place != null)
+                return place;
+            foreach (var col in Physics.OverlapSphere(pos, crop.Spacing.GrowRadius, SpaceMask))
+            {
+                if (col == null || (col.isTrigger && !Physics.queriesHitTriggers))
+                    continue;
+                if (Vector3.Distance(col.ClosestPoint(pos), pos) < crop.Spacing.GrowRadius)
+                    return "blocked by " + col.name;
+            }
+            return null;
+        }
+
+        /// <summary>Where a crop may stand at all: ground above water, good soil, biome, no ward, no build zone, open sky.</summary>
+        private static string WhyNotHere(FieldCrop crop, ref Vector3 pos)
+        {
+            if (crop == null)
+                return "no crop";
+            var hm = Heightmap.FindHeightmap(pos);
+            if (hm == null)
+                return "no ground";
+
+            // This writes through the ref, so the caller gets the spot snapped to the ground even
+            // when it is rejected further down.
+            pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+            if (pos.y < ZoneSystem.instance.m_waterLevel - 0.1f)
+                return "under water";
+            // Only cultivated soil takes a seed.
+            if (!SoilGood(hm, pos))
+                return "not cultivated";
+
+            var biome = hm.GetBiome(pos);
+            if (!GrowsIn(crop.Plant, biome, pos))
+                return "wrong biome";
+            // This check applies only when the piece itself limits where it may stand; None means
+            // it has no such limit.
+            if (crop.Piece.m_onlyInBiome != Heightmap.Biome.None && (hm.GetBiome(pos) & crop.Piece.m_onlyInBiome) == 0)
+                return "wrong biome";
+
+            if (!PrivateArea.CheckAccess(pos, 0f, false, false))
+                return "ward";
+            if (Location.IsInsideNoBuildLocation(pos))
+                return "no build zone";
+            // The ray starts 5 cm up so the ground it stands on is not counted as a roof.
+            if (Physics.Raycast(pos + Vector3.up * 0.05f, Vector3.up, 100f, RoofMask))
+                return "no sky";
             return null;
         }
 

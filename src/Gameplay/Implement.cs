@@ -4,13 +4,6 @@ using UnityEngine;
 
 namespace FarmingTools.Gameplay
 {
-    // ZDO keys shared by all implements
-    internal static class Keys
-    {
-        public const string RpcSetMode = "FT_SetMode";
-        public static readonly int Mode = "ft_mode".GetStableHashCode(); // int: active function, cycled on use
-    }
-
     /// Shared behaviour for everything that is pulled by a cart: the work is done while the puller steers,
     /// and it is only done while the cart is actually moving (no field turns behind a stationary cart).
     public abstract class Implement : MonoBehaviour
