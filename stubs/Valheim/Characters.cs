@@ -284,7 +284,7 @@ public class Player : Humanoid
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {
         Skills.Skill s = m_skills.GetSkill(skill);
-        if (s.Raise(value)) Message(MessageHud.MessageType.TopLeft, $"$msg_skillup {skill} {s.m_level:0}");
+        if (s.Raise(value)) Message(MessageHud.MessageType.TopLeft, $"$msg_skillup $skill_{skill.ToString().ToLowerInvariant()}: {s.m_level:0}");
     }
 
     // God mode and ghost mode have nothing to prevent here (no damage, no enemies); they are only kept.

@@ -114,7 +114,8 @@ public static partial class VanillaContent
     {
         var cultivate = Prefab("cultivate", "piece", false);
         NewPiece(cultivate, "$piece_cultivate", null).m_placeEffect = Fx("vfx_Place_cultivate", "sfx_cultivate");
-        var op = Node(cultivate, "op", Vector3.zero).AddComponent<TerrainOp>();
+        // The operation sits on the piece's root: placed, it paints the ground and the whole object goes.
+        var op = cultivate.AddComponent<TerrainOp>();
         op.m_settings = new TerrainOp.Settings
         {
             m_level = false, m_levelRadius = 2f, m_raise = false, m_raiseRadius = 2f, m_raiseDelta = 0f,

@@ -66,6 +66,10 @@ public class Localization
     private static readonly (string, string, string)[] Vanilla =
     {
         ("KEY_Use", "E", "E"), ("KEY_AltPlace", "Left Shift", "Umschalt links"),
+        ("hud_eitrrequired", "Not enough eitr", "Nicht genug Eitr"), ("hud_staminarequired", "Not enough stamina", "Nicht genug Ausdauer"),
+        ("msg_cart_toofar", "Too far away", "Zu weit entfernt"), ("msg_skillup", "Skill improved", "Fertigkeit verbessert"),
+        ("skill_farming", "Farming", "Ackerbau"), ("skill_elementalmagic", "Elemental magic", "Elementarmagie"),
+        ("piece_cart_attach", "Attach", "Anspannen"), ("piece_cart_detach", "Detach", "Abspannen"),
         ("item_wood", "Wood", "Holz"), ("item_finewood", "Fine wood", "Feines Holz"),
         ("item_yggdrasilwood", "Yggdrasil wood", "Yggdrasilholz"), ("item_blackwood", "Ashwood", "Aschholz"),
         ("item_frostwood", "Frostwood", "Frostholz"), ("item_stone", "Stone", "Stein"), ("item_flint", "Flint", "Feuerstein"),

@@ -14,22 +14,15 @@ public struct ZDOID
         UserID = userID;
         ID = id;
     }
-
-    public override string ToString() => UserID + ":" + ID;
 }
 
 // The networked state of one object.
 public class ZDO
 {
     public ZDOID m_uid;
-    public int m_prefab;
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
 
-    public ZDO(ZDOID uid, int prefab)
-    {
-        m_uid = uid;
-        m_prefab = prefab;
-    }
+    public ZDO(ZDOID uid) { m_uid = uid; }
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public void Set(int hash, int value) => m_ints[hash] = value;
@@ -42,7 +35,7 @@ public static class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public static ZDO CreateNewZDO(int prefab) => new ZDO(new ZDOID(s_sessionID, ++s_nextID), prefab);
+    public static ZDO CreateNewZDO() => new ZDO(new ZDOID(s_sessionID, ++s_nextID));
 }
 
 // An object's network view: its ZDO from Awake until it is destroyed, and RPCs that run here at once.
@@ -51,7 +44,7 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
 
-    private void Awake() => m_zdo = ZDOMan.CreateNewZDO(Utils.GetPrefabName(gameObject).GetStableHashCode());
+    private void Awake() => m_zdo = ZDOMan.CreateNewZDO();
 
     private void OnDestroy() => m_zdo = null;
 

@@ -64,7 +64,7 @@ public static class Utils
 
 public static class FileHelpers
 {
-    public enum FileSource { Local, Cloud }
+    public enum FileSource { Local }
 }
 
 [Serializable]
@@ -92,8 +92,6 @@ namespace Splatform
         public readonly string m_userID;
 
         public PlatformUserID(string userID) { m_userID = userID; }
-
-        public override string ToString() => m_userID;
     }
 
     public interface IUser
