@@ -1,5 +1,6 @@
 // Stand-in for the game's start: title screen, item database, profiles, worlds, the main scene and its singletons.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -88,11 +89,13 @@ public class Game : MonoBehaviour
     {
         if (s_profile == null) s_profile = new PlayerProfile("player", FileHelpers.FileSource.Local);
         Debug.Log($"Game: world {m_world?.m_name}, player {s_profile.GetName()}");
+        StartCoroutine(SpawnWhenLoaded());
     }
 
-    private void Update()
+    // The player spawns at the world's start point (0, 0) once its zone is loaded.
+    private IEnumerator SpawnWhenLoaded()
     {
-        if (Player.m_localPlayer != null || ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(Vector3.zero)) return;
+        while (ZoneSystem.instance == null || !ZoneSystem.instance.IsZoneLoaded(Vector3.zero)) yield return null;
         Vector3 at = Vector3.zero;
         at.y = ZoneSystem.instance.GetGroundHeight(at);
         SpawnPlayer(at);
