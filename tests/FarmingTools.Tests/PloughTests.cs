@@ -1,0 +1,244 @@
+using System.Collections.Generic;
+using System.Linq;
+using FarmingTools.Gameplay;
+using UnityEngine;
+using Xunit;
+
+namespace FarmingTools.Tests
+{
+    /// <summary>The iron plough as a player uses it: placed, hitched, switched and pulled over fresh ground.</summary>
+    public class PloughTests
+    {
+        private static int _lane;
+
+        /// <summary>A plough placed by the player on untouched meadow, facing +z, and the player beside it.</summary>
+        private static (Player Player, Plough Plough, Vagon Vagon) Place()
+        {
+            Player p = TestWorld.Player;
+            Vector3 at = new Vector3(-200f + 16f * _lane++, 0f, 60f);
+            p.TeleportTo(at + new Vector3(3f, 0f, 0f), Quaternion.identity, false);
+            TestWorld.Run(0.2f);
+            at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.15f;
+            p.PlacePiece(StartTests.PieceOf("ft_plough"), at, Quaternion.identity, false, false);
+            TestWorld.Run(0.1f);
+            Plough plough = Object.FindObjectsByType<Plough>(FindObjectsSortMode.None)
+                .Single(x => Utils.DistanceXZ(x.transform.position, at) < 0.1f);
+            p.AddStamina(999f);
+            return (p, plough, plough.GetComponent<Vagon>());
+        }
+
+        /// <summary>Stands the player at the drawbar facing forward and uses the plough, as pressing the use key does.</summary>
+        private static void Hitch(Player p, Vagon v)
+        {
+            p.TeleportTo(v.m_attachPoint.position - v.m_attachOffset, Quaternion.LookRotation(v.transform.forward), false);
+            TestWorld.Run(0.1f);
+            v.Interact(p, false, false);
+            TestWorld.Run(0.1f);
+        }
+
+        private static void Walk(Player p, float seconds, float forward = 1f)
+        {
+            p.SetControls(new Vector3(0f, 0f, forward), false, false, false, false, false, false, false, false, false, false, false);
+            TestWorld.Run(seconds);
+            p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+            TestWorld.Run(0.1f);
+        }
+
+        private static bool Cultivated(Vector3 p)
+        {
+            Heightmap h = Heightmap.FindHeightmap(p);
+            return h != null && h.IsCultivated(p);
+        }
+
+        /// <summary>Fraction of the line from a to b, at this offset beside it, that is cultivated.</summary>
+        private static float Share(Vector3 a, Vector3 b, float side)
+        {
+            int n = 0, good = 0;
+            for (float t = 0.1f; t <= 0.9f; t += 0.05f, n++)
+                if (Cultivated(Vector3.Lerp(a, b, t) + Vector3.right * side)) good++;
+            return (float)good / n;
+        }
+
+        [Fact]
+        public void UseHitchesAndUnhitchesAndTheHoverTextSaysSo()
+        {
+            var (p, plough, v) = Place();
+            Hitch(p, v);
+            Assert.True(v.IsAttached());
+            Assert.Same(p, plough.LocalPuller());
+            var loc = Localization.instance;
+            Assert.Equal(loc.Localize("$ft_plough\n" + Lang.T("ft_hover_hitch") + "\n" + Lang.T("ft_hover_plough_lower")), v.GetHoverText());
+            Assert.Equal("Iron plough\n[<color=yellow><b>E</b></color>] Hitch / unhitch\n[<color=yellow><b>Left Shift + E</b></color>] Lower the shares",
+                v.GetHoverText());
+            v.Interact(p, false, false);
+            TestWorld.Run(0.1f);
+            Assert.False(v.IsAttached());
+            Assert.Null(plough.LocalPuller());
+        }
+
+        [Fact]
+        public void AlternateUseStepsTheModeAndEasesTheShareFrame()
+        {
+            var (p, plough, v) = Place();
+            Assert.Equal(Plough.Lifted, plough.Mode);
+            TestWorld.Run(0.5f);
+            Assert.Equal(28f, plough.m_shareFrame.localEulerAngles.x, 1);
+            Assert.False(v.Interact(p, true, true));
+            Assert.Equal(Plough.Lifted, plough.Mode);
+            v.Interact(p, false, true);
+            Assert.Equal(Plough.Lowered, plough.Mode);
+            Assert.False(v.IsAttached());
+            TestWorld.Run(0.2f);
+            float halfway = plough.m_shareFrame.localEulerAngles.x;
+            Assert.InRange(halfway, 1f, 27f);
+            TestWorld.Run(0.3f);
+            Assert.Equal(0f, plough.m_shareFrame.localEulerAngles.x, 1);
+            Assert.Contains(Lang.T("ft_hover_plough_lift"), v.GetHoverText());
+            v.Interact(p, false, true);
+            Assert.Equal(Plough.Lifted, plough.Mode);
+
+            // Where the player may not build, the mode stays.
+            var ward = Ward(plough.transform.position, 5f);
+            v.Interact(p, false, true);
+            Assert.Equal(Plough.Lifted, plough.Mode);
+            Object.Destroy(ward);
+            TestWorld.Run(0.1f);
+        }
+
+        [Fact]
+        public void PulledLoweredItCultivatesAStripBehindAtAStaminaCostAndTrainsFarming()
+        {
+            var (p, plough, v) = Place();
+            Hitch(p, v);
+            plough.SwitchMode();
+            float stamina = p.GetStamina();
+            var farming = p.GetSkills().GetSkill(Skills.SkillType.Farming);
+            farming.m_level = 50f;
+            farming.m_accumulator = 0f;
+            Vector3 a = plough.WorkCenter;
+            Walk(p, 2f);
+            Vector3 b = plough.WorkCenter;
+            float walked = Utils.DistanceXZ(a, b);
+            Assert.InRange(walked, 6f, 9f);
+            Assert.Equal(1f, Share(a, b, 0f));
+            Assert.Equal(1f, Share(a, b, -0.875f));
+            Assert.Equal(1f, Share(a, b, 0.875f));
+            Assert.Equal(0f, Share(a, b, -1.8f));
+            Assert.Equal(0f, Share(a, b, 1.8f));
+            // One stamina a metre by default, and nothing comes back while it is spent.
+            Assert.InRange(stamina - p.GetStamina(), walked - 0.5f, walked + 0.5f);
+            Assert.Equal(50f, farming.m_level);
+            float gained = farming.m_accumulator;
+            // Two shares over each 0.6 m step, over the area of one hoe stroke.
+            float r = Plough.CultivateOp.m_settings.m_paintRadius;
+            float perStep = 2 * 0.6f / (Mathf.PI * r * r);
+            Assert.InRange(gained, perStep * (int)(walked / 0.6f - 1), perStep * (int)(walked / 0.6f + 1));
+
+            // Set to 0, ploughing is free; over ground already worked it teaches nothing.
+            using (TestWorld.Set(Cfg.PloughStamina, 0f))
+            {
+                float before = p.GetStamina();
+                Walk(p, 1f, -1f);
+                Walk(p, 0.8f);
+                Assert.True(p.GetStamina() >= before);
+                Assert.Equal(gained, farming.m_accumulator, 4);
+            }
+        }
+
+        [Fact]
+        public void LiftedStandingOrBackingItCultivatesNothing()
+        {
+            var (p, plough, v) = Place();
+            Hitch(p, v);
+            Vector3 a = plough.WorkCenter;
+            Walk(p, 1f);
+            Vector3 b = plough.WorkCenter;
+            Assert.True(Utils.DistanceXZ(a, b) > 3f);
+            Assert.Equal(0f, Share(a, b, 0f));
+
+            plough.SwitchMode();
+            float stamina = p.GetStamina();
+            TestWorld.Run(1f);
+            Walk(p, 0.8f, -1f);
+            Vector3 c = plough.WorkCenter;
+            Assert.True(Utils.DistanceXZ(b, c) > 2f);
+            Assert.Equal(0f, Share(b, c, 0f));
+            Assert.False(Cultivated(b));
+            Assert.True(p.GetStamina() >= stamina);
+        }
+
+        [Fact]
+        public void ShortOfStaminaItStopsUntilTheRecoverLevelIsBack()
+        {
+            var (p, plough, v) = Place();
+            Hitch(p, v);
+            plough.SwitchMode();
+            p.UseStamina(p.GetStamina() - 0.2f);
+            Vector3 a = plough.WorkCenter;
+            var log = TestWorld.LogOf(() => Walk(p, 0.5f));
+            Vector3 b = plough.WorkCenter;
+            Assert.Contains(log, l => l.Contains("[Message] Too tired to plough."));
+            Assert.Equal(0f, Share(a, b, 0f));
+
+            // Enough for a step, but short of the recover level: still too tired.
+            p.AddStamina(5f - p.GetStamina());
+            Walk(p, 0.5f);
+            Vector3 c = plough.WorkCenter;
+            Assert.Equal(0f, Share(b, c, 0f));
+
+            p.AddStamina(12f - p.GetStamina());
+            Walk(p, 0.8f);
+            Assert.True(Share(c, plough.WorkCenter, 0f) > 0.5f);
+        }
+
+        [Fact]
+        public void OnAnothersWardItSaysSoAndLeavesTheGround()
+        {
+            var (p, plough, v) = Place();
+            Hitch(p, v);
+            plough.SwitchMode();
+            GameObject ward = Ward(plough.transform.position + new Vector3(0f, 0f, 9f), 3f);
+            Vector3 a = plough.WorkCenter;
+            var log = TestWorld.LogOf(() => Walk(p, 4f));
+            Vector3 b = plough.WorkCenter;
+            Assert.Contains(log, l => l.Contains("[Message] This land is warded."));
+            // No share works inside the ward, so only its rim, within a share's paint radius, may be touched.
+            Vector3 centre = ward.transform.position;
+            for (float dz = -1.9f; dz <= 1.9f; dz += 0.2f)
+                for (float dx = -0.8f; dx <= 0.8f; dx += 0.4f)
+                    Assert.False(Cultivated(centre + new Vector3(dx, 0f, dz)));
+            Assert.True(Cultivated(centre - new Vector3(0f, 0f, 5f)));
+            Assert.True(Cultivated(centre + new Vector3(0f, 0f, 5f)));
+            Assert.True(b.z > centre.z + 6f);
+            Object.Destroy(ward);
+            TestWorld.Run(0.1f);
+        }
+
+        [Fact]
+        public void AJumpReanchorsWithoutWorkingTheGroundBetween()
+        {
+            var (p, plough, v) = Place();
+            Hitch(p, v);
+            plough.SwitchMode();
+            Walk(p, 0.5f);
+            Vector3 a = plough.WorkCenter;
+            plough.transform.position += new Vector3(0f, 0f, 6f);
+            p.TeleportTo(p.transform.position + new Vector3(0f, 0f, 6f), p.transform.rotation, false);
+            TestWorld.Run(0.1f);
+            Assert.True(v.IsAttached());
+            Vector3 b = plough.WorkCenter;
+            Assert.Equal(0f, Share(a + new Vector3(0f, 0f, 1.2f), b - new Vector3(0f, 0f, 1.2f), 0f));
+            Walk(p, 0.8f);
+            Assert.True(Share(b, plough.WorkCenter, 0f) > 0.5f);
+        }
+
+        /// <summary>A ward of another player's, of the given radius.</summary>
+        private static GameObject Ward(Vector3 at, float radius)
+        {
+            GameObject ward = Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), at, Quaternion.identity);
+            ward.GetComponent<Piece>().SetCreator(424242L, default);
+            ward.GetComponent<PrivateArea>().m_radius = radius;
+            return ward;
+        }
+    }
+}
