@@ -19,7 +19,8 @@ public static partial class VanillaContent
         ("NornThread", "$item_nornthread", 0.1f, 50, 0.6f, 0.75f, 0.85f), ("DeerHide", "$item_deerhide", 1f, 50, 0.6f, 0.45f, 0.3f),
         ("GemstoneGreen", "$item_gemstone_green", 1f, 50, 0.2f, 0.7f, 0.4f), ("Turnip", "$item_turnip", 0.5f, 50, 0.85f, 0.8f, 0.6f),
         ("Dandelion", "$item_dandelion", 0.1f, 50, 0.95f, 0.85f, 0.2f), ("CarrotSeeds", "$item_carrotseeds", 0.1f, 100, 0.6f, 0.45f, 0.25f),
-        ("TurnipSeeds", "$item_turnipseeds", 0.1f, 100, 0.5f, 0.4f, 0.3f), ("OnionSeeds", "$item_onionseeds", 0.1f, 100, 0.4f, 0.3f, 0.25f)
+        ("TurnipSeeds", "$item_turnipseeds", 0.1f, 100, 0.5f, 0.4f, 0.3f), ("OnionSeeds", "$item_onionseeds", 0.1f, 100, 0.4f, 0.3f, 0.25f),
+        ("Barley", "$item_barley", 0.2f, 50, 0.85f, 0.75f, 0.4f), ("Flax", "$item_flax", 0.2f, 50, 0.6f, 0.65f, 0.35f)
     };
 
     // name, token, weight, stack, health, stamina, eitr, colour

@@ -125,7 +125,8 @@ public static partial class VanillaContent
         };
         s_cultivator.m_pieces.Add(cultivate);
 
-        foreach (var (crop, seed, yield) in new[] { ("carrot", "CarrotSeeds", "Carrot"), ("turnip", "TurnipSeeds", "Turnip"), ("onion", "OnionSeeds", "Onion") })
+        foreach (var (crop, seed, yield) in new[] { ("carrot", "CarrotSeeds", "Carrot"), ("turnip", "TurnipSeeds", "Turnip"), ("onion", "OnionSeeds", "Onion"),
+            ("barley", "Barley", "Barley"), ("flax", "Flax", "Flax") })
         {
             string pick = char.ToUpperInvariant(crop[0]) + crop.Substring(1);
             var grown = Pickable("Pickable_" + pick, yield, 1, 0f, true, "", "item", 0.2f, 0.4f, 0.9f, 0.6f);
@@ -184,7 +185,7 @@ public static partial class VanillaContent
 
     private static void BuildWild()
     {
-        Pickable("Pickable_Mushroom", "MushroomCommon", 1, 240f, false, "", "item", 0.15f, 0.15f, 0.8f, 0.2f);
+        Pickable("Pickable_Mushroom", "MushroomCommon", 1, 240f, true, "", "item", 0.15f, 0.15f, 0.8f, 0.2f);
         Pickable("Pickable_Dandelion", "Dandelion", 1, 240f, true, "", "item", 0.15f, 0.2f, 0.95f, 0.85f);
         Pickable("Pickable_Stone", "Stone", 1, 0f, false, "", "item", 0.3f, 0.2f, 0.5f, 0.5f);
         Pickable("Pickable_Flint", "Flint", 1, 0f, false, "", "item", 0.2f, 0.1f, 0.35f, 0.35f);

@@ -83,6 +83,7 @@ public class Localization
         ("item_carrotseeds", "Carrot seeds", "Karottensamen"), ("item_carrot", "Carrot", "Karotte"),
         ("item_turnipseeds", "Turnip seeds", "Rübensamen"), ("item_turnip", "Turnip", "Rübe"),
         ("item_onionseeds", "Onion seeds", "Zwiebelsamen"), ("item_onion", "Onion", "Zwiebel"),
+        ("item_barley", "Barley", "Gerste"), ("item_flax", "Flax", "Flachs"),
         ("item_raspberries", "Raspberries", "Himbeeren"), ("item_blueberries", "Blueberries", "Blaubeeren"),
         ("item_cloudberries", "Cloudberries", "Moltebeeren"), ("item_mushroomcommon", "Mushroom", "Pilz"),
         ("item_dandelion", "Dandelion", "Löwenzahn"), ("item_royaljelly", "Royal jelly", "Gelée royale"),
