@@ -164,25 +164,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        // Reads the file again; entries whose value differs take it and raise SettingChanged.
-        public void Reload()
-        {
-            _stored = ReadFile();
-            _reloading = true;
-            try
-            {
-                foreach (ConfigEntryBase e in _entries)
-                {
-                    if (_stored.TryGetValue((e.Definition.Section, e.Definition.Key), out string text))
-                    {
-                        e.TrySetSerializedValue(text);
-                    }
-                }
-            }
-            finally { _reloading = false; }
-            Save();
-        }
-
         public void Save()
         {
             var sb = new StringBuilder();

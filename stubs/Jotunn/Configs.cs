@@ -65,7 +65,6 @@ namespace Jotunn.Configs
 
         public void AddRequirement(RequirementConfig requirement) => _requirements.Add(requirement);
 
-        public RequirementConfig[] GetRequirements() => _requirements.ToArray();
 
         internal void Apply(Piece piece)
         {

@@ -122,11 +122,6 @@ namespace UnityEngine
             Active.RemoveAll(c => c._done);
         }
 
-        internal static void Stop(Coroutine c)
-        {
-            if (c != null) Finish(c);
-        }
-
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var c in Active.ToArray())

@@ -8,7 +8,6 @@ namespace UnityEngine
         internal const float Step = 0.02f;
         internal static double _time;
         public static float time => (float)_time;
-        public static float unscaledTime => (float)_time;
         public static float realtimeSinceStartup => (float)_time;
         public static float deltaTime => Step;
         public static float fixedDeltaTime => Step;

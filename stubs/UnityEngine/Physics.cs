@@ -51,7 +51,6 @@ namespace UnityEngine
         [SerializeField] bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         [field: SerializeField] public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
 
         // The shape in world space; null when it has none.
         internal virtual Shape WorldShape() => null;
@@ -121,7 +120,6 @@ namespace UnityEngine
         [field: SerializeField] public float angularDamping { get; set; } = 0.05f;
         [field: SerializeField] public Vector3 centerOfMass { get; set; }
         [field: SerializeField] public bool isKinematic { get; set; }
-        [field: SerializeField] public bool useGravity { get; set; } = true;
     }
 
     public class Joint : Component

@@ -96,8 +96,6 @@ public class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
 
     public int CountItems(string name)
     {

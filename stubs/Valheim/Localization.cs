@@ -25,7 +25,6 @@ public class Localization
 
     public void SetLanguage(string language) => _language = string.IsNullOrEmpty(language) ? "English" : language;
 
-    public string GetSelectedLanguage() => _language;
 
     public void AddWords(string language, IDictionary<string, string> words)
     {
