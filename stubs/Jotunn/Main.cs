@@ -1,4 +1,5 @@
-// Stand-in for the Jotunn library: its plugin, which raises the prefab event once the game's prefabs exist.
+// Stand-in for the Jotunn library: its plugin, which raises the prefab event once the game's prefabs exist, and the
+// configuration manager's ConfigurationManagerAttributes.
 using System;
 using BepInEx;
 using BepInEx.Logging;

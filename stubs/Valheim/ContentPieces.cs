@@ -125,13 +125,15 @@ public static partial class VanillaContent
         };
         s_cultivator.m_pieces.Add(cultivate);
 
+        // Barley and flax are sown from their own item and have no seed-crop variant.
         foreach (var (crop, seed, yield) in new[] { ("carrot", "CarrotSeeds", "Carrot"), ("turnip", "TurnipSeeds", "Turnip"), ("onion", "OnionSeeds", "Onion"),
             ("barley", "Barley", "Barley"), ("flax", "Flax", "Flax") })
         {
             string pick = char.ToUpperInvariant(crop[0]) + crop.Substring(1);
             var grown = Pickable("Pickable_" + pick, yield, 1, 0f, true, "", "item", 0.2f, 0.4f, 0.9f, 0.6f);
-            var grownSeed = Pickable("Pickable_Seed" + pick, seed, 3, 0f, true, ItemOf(seed).m_itemData.m_shared.m_name, "item", 0.2f, 0.4f, 0.6f, 0.5f);
             Sapling("sapling_" + crop, "$item_" + crop, seed, grown);
+            if (seed == yield) continue;
+            var grownSeed = Pickable("Pickable_Seed" + pick, seed, 3, 0f, true, ItemOf(seed).m_itemData.m_shared.m_name, "item", 0.2f, 0.4f, 0.6f, 0.5f);
             Sapling("sapling_seed" + crop, ItemOf(seed).m_itemData.m_shared.m_name, yield, grownSeed);
         }
     }

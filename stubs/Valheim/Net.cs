@@ -109,19 +109,26 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static bool s_isServer;
+    private static string s_serverHost;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
         => s_isServer = server;
 
-    // Nothing to reset: no host to connect to is ever kept here.
-    public static void ResetServerHost() { }
+    // The server a client joins; its one peer is that server.
+    public static void SetServerHost(string host) => s_serverHost = host;
 
-    private void Awake() => instance = this;
+    public static void ResetServerHost() => s_serverHost = null;
+
+    private void Awake()
+    {
+        instance = this;
+        if (!s_isServer && s_serverHost != null) m_peers.Add(new ZNetPeer());
+    }
 
     public bool IsServer() => s_isServer;
 
-    // Single player: nobody else is connected.
+    // Single player: nobody else is connected. A client sees the server it joined.
     public List<ZNetPeer> GetPeers() => m_peers;
 }
 

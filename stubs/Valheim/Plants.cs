@@ -1,4 +1,5 @@
-// Stand-in for the game's growing and gathered things: plants, pickables, and the drop sources the content carries.
+// Stand-in for the game's growing and gathered things: plants and pickables, and the drop-source types (destructibles,
+// rocks, drops), which are types only: no content carries them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -35,10 +35,21 @@ public class FejdStartup : MonoBehaviour
 
     public void SetServerToJoin(ServerJoinData joinData) => m_joinServer = joinData;
 
+    // The server is played inside this process and nothing is contacted: its world is named after the address, and
+    // this game enters it as that server's client. With no server set to join it refuses.
     public void JoinServer()
     {
-        string host = m_joinServer?.m_dedicated?.m_host ?? "(none)";
-        Debug.LogWarning($"Cannot join {host}: there is no server to reach here.");
+        string host = m_joinServer?.m_dedicated?.m_host;
+        if (string.IsNullOrEmpty(host))
+        {
+            Debug.LogWarning("Cannot join: there is no server set to join.");
+            return;
+        }
+        m_world = new World(host, host);
+        m_startingWorld = true;
+        ZNet.SetServer(false, false, false, host, "", m_world);
+        ZNet.SetServerHost(host);
+        TransitionToMainScene();
     }
 
     // The main scene: its singletons, and Game, which spawns the player once the start zone is loaded.

@@ -1,4 +1,5 @@
-// Stand-in for the game's utilities: stable string hashes, prefab names, child search, save folder, grid cells.
+// Stand-in for the game's utilities: stable string hashes, prefab names, child search, save folder, FileHelpers'
+// file source, grid cells, and the platform stand-in (this machine as the one platform, with its one local user).
 using System;
 using System.IO;
 using UnityEngine;
