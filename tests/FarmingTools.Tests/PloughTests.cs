@@ -11,44 +11,17 @@ namespace FarmingTools.Tests
     {
         private static int _lane;
 
-        /// <summary>A plough placed by the player on untouched meadow, facing +z, and the player beside it.</summary>
         private static (Player Player, Plough Plough, Vagon Vagon) Place()
         {
-            Player p = TestWorld.Player;
-            Vector3 at = new Vector3(-200f + 16f * _lane++, 0f, 60f);
-            p.TeleportTo(at + new Vector3(3f, 0f, 0f), Quaternion.identity, false);
-            TestWorld.Run(0.2f);
-            at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.15f;
-            p.PlacePiece(StartTests.PieceOf("ft_plough"), at, Quaternion.identity, false, false);
-            TestWorld.Run(0.1f);
-            Plough plough = Object.FindObjectsByType<Plough>(FindObjectsSortMode.None)
-                .Single(x => Utils.DistanceXZ(x.transform.position, at) < 0.1f);
-            p.AddStamina(999f);
-            return (p, plough, plough.GetComponent<Vagon>());
+            var (plough, v) = TestWorld.Place<Plough>("ft_plough", new Vector3(-200f + 16f * _lane++, 0f, 60f));
+            return (TestWorld.Player, plough, v);
         }
 
-        /// <summary>Stands the player at the drawbar facing forward and uses the plough, as pressing the use key does.</summary>
-        private static void Hitch(Player p, Vagon v)
-        {
-            p.TeleportTo(v.m_attachPoint.position - v.m_attachOffset, Quaternion.LookRotation(v.transform.forward), false);
-            TestWorld.Run(0.1f);
-            v.Interact(p, false, false);
-            TestWorld.Run(0.1f);
-        }
+        private static void Hitch(Player p, Vagon v) => TestWorld.Hitch(v);
 
-        private static void Walk(Player p, float seconds, float forward = 1f)
-        {
-            p.SetControls(new Vector3(0f, 0f, forward), false, false, false, false, false, false, false, false, false, false, false);
-            TestWorld.Run(seconds);
-            p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
-            TestWorld.Run(0.1f);
-        }
+        private static void Walk(Player p, float seconds, float forward = 1f) => TestWorld.Walk(seconds, forward);
 
-        private static bool Cultivated(Vector3 p)
-        {
-            Heightmap h = Heightmap.FindHeightmap(p);
-            return h != null && h.IsCultivated(p);
-        }
+        private static bool Cultivated(Vector3 p) => TestWorld.Cultivated(p);
 
         /// <summary>Fraction of the line from a to b, at this offset beside it, that is cultivated.</summary>
         private static float Share(Vector3 a, Vector3 b, float side)
@@ -232,13 +205,6 @@ namespace FarmingTools.Tests
             Assert.True(Share(b, plough.WorkCenter, 0f) > 0.5f);
         }
 
-        /// <summary>A ward of another player's, of the given radius.</summary>
-        private static GameObject Ward(Vector3 at, float radius)
-        {
-            GameObject ward = Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), at, Quaternion.identity);
-            ward.GetComponent<Piece>().SetCreator(424242L, default);
-            ward.GetComponent<PrivateArea>().m_radius = radius;
-            return ward;
-        }
+        private static GameObject Ward(Vector3 at, float radius) => TestWorld.Ward(at, radius);
     }
 }

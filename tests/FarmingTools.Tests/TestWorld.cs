@@ -45,6 +45,72 @@ namespace FarmingTools.Tests
 
         public static void Run(float seconds) => EngineLoop.Run(seconds);
 
+        /// <summary>An implement placed by the player on the ground at this spot, facing +z, the player beside it with full stamina.</summary>
+        public static (T Implement, Vagon Vagon) Place<T>(string piece, Vector3 at) where T : Component
+        {
+            Player p = Player;
+            p.TeleportTo(at + new Vector3(3f, 0f, 0f), Quaternion.identity, false);
+            Run(0.2f);
+            at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.15f;
+            p.PlacePiece(StartTests.PieceOf(piece), at, Quaternion.identity, false, false);
+            Run(0.1f);
+            T implement = UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None)
+                .Single(x => Utils.DistanceXZ(x.transform.position, at) < 0.1f);
+            p.AddStamina(999f);
+            return (implement, implement.GetComponent<Vagon>());
+        }
+
+        /// <summary>Stands the player at the drawbar facing forward and uses the implement, as pressing the use key does.</summary>
+        public static void Hitch(Vagon v)
+        {
+            Player.TeleportTo(v.m_attachPoint.position - v.m_attachOffset, Quaternion.LookRotation(v.transform.forward), false);
+            Run(0.1f);
+            v.Interact(Player, false, false);
+            Run(0.1f);
+        }
+
+        /// <summary>Walks the player forward (or back, with a negative forward) for so long, then stops.</summary>
+        public static void Walk(float seconds, float forward = 1f)
+        {
+            Player.SetControls(new Vector3(0f, 0f, forward), false, false, false, false, false, false, false, false, false, false, false);
+            Run(seconds);
+            Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+            Run(0.1f);
+        }
+
+        /// <summary>
+        /// Ploughs a 3 m wide strip northwards for so long with a plough placed at this spot, as a player does, and
+        /// takes the plough away. Gives the strip's centre line, from where the shares went down to where they stopped.
+        /// </summary>
+        public static (Vector3 From, Vector3 To) Plough(Vector3 at, float seconds)
+        {
+            var (plough, v) = Place<FarmingTools.Gameplay.Plough>("ft_plough", at);
+            Hitch(v);
+            plough.SwitchMode();
+            Vector3 from = plough.WorkCenter;
+            Walk(seconds);
+            Vector3 to = plough.WorkCenter;
+            v.Interact(Player, false, false);
+            UnityEngine.Object.Destroy(plough.gameObject);
+            Run(0.1f);
+            return (from, to);
+        }
+
+        public static bool Cultivated(Vector3 p)
+        {
+            Heightmap h = Heightmap.FindHeightmap(p);
+            return h != null && h.IsCultivated(p);
+        }
+
+        /// <summary>A ward of another player's, of the given radius.</summary>
+        public static GameObject Ward(Vector3 at, float radius)
+        {
+            GameObject ward = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), at, Quaternion.identity);
+            ward.GetComponent<Piece>().SetCreator(424242L, default);
+            ward.GetComponent<PrivateArea>().m_radius = radius;
+            return ward;
+        }
+
         /// <summary>Sets a setting for the length of a test and puts its old value back after it.</summary>
         public static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
         {
