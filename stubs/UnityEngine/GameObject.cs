@@ -9,16 +9,11 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         internal bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             Lifecycle.GameObjects.Add(this);
             transform = (Transform)Lifecycle.Create(this, typeof(Transform));
-        }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
         }
 
         public Transform transform { get; }

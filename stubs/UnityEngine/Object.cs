@@ -49,12 +49,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Cloner.Instantiate(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Instantiate(original, null, null, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-            Cloner.Instantiate(original, null, null, parent, instantiateInWorldSpace);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Cloner.Instantiate(original, position, rotation, null, false);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Cloner.Instantiate(original, position, rotation, parent, true);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {

@@ -19,10 +19,6 @@ namespace UnityEngine
             known.CopyTo(Names, 0);
         }
 
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
@@ -43,7 +39,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
@@ -113,7 +108,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         [field: SerializeField] public Vector3 linearVelocity { get; set; }
         [field: SerializeField] public float mass { get; set; } = 1f;
         [field: SerializeField] public float linearDamping { get; set; }
@@ -270,15 +264,8 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public static bool queriesHitTriggers { get; set; } = true;
-        static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            int a = collider1.GetInstanceID(), b = collider2.GetInstanceID();
-            var key = a < b ? (a, b) : (b, a);
-            if (ignore) Ignored.Add(key);
-            else Ignored.Remove(key);
-        }
+        // Bodies here do not collide with one another (only queries are answered), so there is nothing to ignore.
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         static IEnumerable<(Collider, Shape)> Candidates(int layerMask)
         {

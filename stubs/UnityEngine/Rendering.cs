@@ -24,10 +24,6 @@ namespace UnityEngine
         [field: SerializeField] public Bounds bounds { get; set; }
         [field: SerializeField] public IndexFormat indexFormat { get; set; }
 
-        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])value.Clone(); } }
-        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set { m_Normals = (Vector3[])value.Clone(); } }
-        public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set { m_UV = (Vector2[])value.Clone(); } }
-        public int[] triangles { get => m_Triangles.ToArray(); set { SetTriangles(new List<int>(value), 0); } }
         public int vertexCount => m_Vertices.Length;
 
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); RecalculateBounds(); }
@@ -182,18 +178,6 @@ namespace UnityEngine
                 m_Materials[0] = value;
             }
         }
-        // Like Unity, the first access gives this renderer its own copy of the shared material.
-        [NonSerialized] Material _own;
-        public Material material
-        {
-            get
-            {
-                var m = sharedMaterial;
-                if (m == null || ReferenceEquals(m, _own)) return m;
-                return sharedMaterial = _own = new Material(m) { name = m.name + " (Instance)" };
-            }
-            set => sharedMaterial = value;
-        }
 
         // World-space box of the drawn mesh; a point at the transform when there is none.
         public Bounds bounds
@@ -227,7 +211,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         [field: SerializeField] public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class LODGroup : Component { }

@@ -27,8 +27,6 @@ public class Character : MonoBehaviour
     public virtual void UseStamina(float stamina) { }
     public virtual bool HaveEitr(float amount = 0f) => true;
     public virtual void UseEitr(float eitr) { }
-    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
-    public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
 }
 
 public class Humanoid : Character
@@ -279,9 +277,9 @@ public class Player : Humanoid
 
     public Skills GetSkills() => m_skills;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkill(skill).m_level;
-    public override float GetSkillFactor(Skills.SkillType skill) => GetSkillLevel(skill) / 100f;
+    public float GetSkillFactor(Skills.SkillType skill) => GetSkillLevel(skill) / 100f;
 
-    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {
         Skills.Skill s = m_skills.GetSkill(skill);
         if (s.Raise(value)) Message(MessageHud.MessageType.TopLeft, $"$msg_skillup $skill_{skill.ToString().ToLowerInvariant()}: {s.m_level:0}");

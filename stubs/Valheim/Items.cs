@@ -170,8 +170,6 @@ public class Inventory
                 if (!m_inventory.Exists(i => i.m_gridPos.x == x && i.m_gridPos.y == y)) return new Vector2i(x, y);
         return new Vector2i(0, m_height);
     }
-
-    public override string ToString() => $"{m_name} ({m_width}x{m_height}, {m_inventory.Count} stacks)";
 }
 
 public class Recipe : ScriptableObject

@@ -83,7 +83,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
     public override int GetHashCode() => (x * 73856093) ^ (y * 19349663);
-    public override string ToString() => $"({x}, {y})";
 }
 
 namespace Splatform
