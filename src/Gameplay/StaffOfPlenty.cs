@@ -125,6 +125,7 @@ namespace FarmingTools.Gameplay
             Heightmap hm = Heightmap.FindHeightmap(at);
             if (hm == null) return 0;
             FieldCrop crop = null;
+            bool keepHotbar = false;
             // Pass 0 takes only non-food seeds. Pass 1 allows food seeds but skips the top row, so
             // food kept there is never sown.
             for (int pass = 0; pass < 2 && crop is null; pass++)
@@ -134,10 +135,12 @@ namespace FarmingTools.Gameplay
                     if (c is null || !Crops.GrowsIn(c.Plant, hm.GetBiome(at, 0.02f, false), at)) continue;
                     bool food = item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f;
                     if (pass == 0 ? food : item.m_gridPos.y == 0) continue;
-                    crop = c; break;
+                    crop = c; keepHotbar = food; break;
                 }
             if (crop is null) { p.Message(MessageHud.MessageType.Center, Lang.T("ft_msg_noseed_staff")); return 0; }
             string seed = crop.Seed.m_itemData.m_shared.m_name;
+            // Sown only from the stacks the seed may come from: food on the top row is kept to eat.
+            List<ItemDrop.ItemData> stacks = inv.GetAllItems().Where(i => i.m_shared.m_name == seed && !(keepHotbar && i.m_gridPos.y == 0)).ToList();
 
             // The lattice is aligned to the player's facing. Each cast builds a fresh lattice, so
             // the spots do not line up with an earlier cast.
@@ -149,10 +152,10 @@ namespace FarmingTools.Gameplay
             foreach (GridSpot g in lattice.InCircle(at.x, at.z, Cfg.StaffSowRadius.Value))
             {
                 // The loop stops at the first spot the remaining seeds cannot cover.
-                if (inv.CountItems(seed) < crop.SeedAmount) break;
+                if (stacks.Sum(i => i.m_stack) < crop.SeedAmount) break;
                 Vector3 p0 = new Vector3(g.X, at.y, g.Z);
                 if (Crops.WhyNot(crop, ref p0, fresh) != null) continue;
-                inv.RemoveItem(seed, crop.SeedAmount);
+                for (int left = crop.SeedAmount, k = 0; left > 0; k++) { int n = Math.Min(left, stacks[k].m_stack); inv.RemoveItem(stacks[k], n); left -= n; }
                 Crops.Sow(crop, p0, p, planted % 4 == 0);          // an effect for every fourth seed
                 fresh.Add(p0); planted++;
                 p.RaiseSkill(Skills.SkillType.Farming, 1f);

@@ -130,10 +130,10 @@ public static partial class VanillaContent
             ("barley", "Barley", "Barley"), ("flax", "Flax", "Flax") })
         {
             string pick = char.ToUpperInvariant(crop[0]) + crop.Substring(1);
-            var grown = Pickable("Pickable_" + pick, yield, 1, 0f, true, "", "item", 0.2f, 0.4f, 0.9f, 0.6f);
+            var grown = Pickable("Pickable_" + pick, yield, 1, 0f, true, "", "piece_nonsolid", 0.2f, 0.4f, 0.9f, 0.6f);
             Sapling("sapling_" + crop, "$item_" + crop, seed, grown);
             if (seed == yield) continue;
-            var grownSeed = Pickable("Pickable_Seed" + pick, seed, 3, 0f, true, ItemOf(seed).m_itemData.m_shared.m_name, "item", 0.2f, 0.4f, 0.6f, 0.5f);
+            var grownSeed = Pickable("Pickable_Seed" + pick, seed, 3, 0f, true, ItemOf(seed).m_itemData.m_shared.m_name, "piece_nonsolid", 0.2f, 0.4f, 0.6f, 0.5f);
             Sapling("sapling_seed" + crop, ItemOf(seed).m_itemData.m_shared.m_name, yield, grownSeed);
         }
     }

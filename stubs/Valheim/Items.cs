@@ -162,6 +162,13 @@ public class Inventory
         m_inventory.RemoveAll(i => i.m_stack <= 0);
     }
 
+    // From that one stack, which goes once it is empty.
+    public void RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+    }
+
     // Top row first, left to right.
     private Vector2i FreeSlot()
     {
