@@ -125,20 +125,20 @@ public static partial class VanillaContent
         };
         s_cultivator.m_pieces.Add(cultivate);
 
-        // Barley and flax are sown from their own item and have no seed-crop variant.
+        // Barley and flax are sown from their own item, have no seed-crop variant, and grow on the plains alone.
         foreach (var (crop, seed, yield) in new[] { ("carrot", "CarrotSeeds", "Carrot"), ("turnip", "TurnipSeeds", "Turnip"), ("onion", "OnionSeeds", "Onion"),
             ("barley", "Barley", "Barley"), ("flax", "Flax", "Flax") })
         {
             string pick = char.ToUpperInvariant(crop[0]) + crop.Substring(1);
             var grown = Pickable("Pickable_" + pick, yield, 1, 0f, true, "", "piece_nonsolid", 0.2f, 0.4f, 0.9f, 0.6f);
-            Sapling("sapling_" + crop, "$item_" + crop, seed, grown);
+            Sapling("sapling_" + crop, "$item_" + crop, seed, grown, seed == yield ? Heightmap.Biome.Plains : Temperate);
             if (seed == yield) continue;
             var grownSeed = Pickable("Pickable_Seed" + pick, seed, 3, 0f, true, ItemOf(seed).m_itemData.m_shared.m_name, "piece_nonsolid", 0.2f, 0.4f, 0.6f, 0.5f);
-            Sapling("sapling_seed" + crop, ItemOf(seed).m_itemData.m_shared.m_name, yield, grownSeed);
+            Sapling("sapling_seed" + crop, ItemOf(seed).m_itemData.m_shared.m_name, yield, grownSeed, Temperate);
         }
     }
 
-    private static void Sapling(string name, string token, string seed, GameObject grown)
+    private static void Sapling(string name, string token, string seed, GameObject grown, Heightmap.Biome biome)
     {
         var go = Prefab(name, "piece_nonsolid");
         var piece = NewPiece(go, token, null, (seed, 1));
@@ -153,7 +153,7 @@ public static partial class VanillaContent
         plant.m_growTimeMax = 5000f;
         plant.m_minScale = 0.9f;
         plant.m_maxScale = 1.1f;
-        plant.m_biome = Temperate;
+        plant.m_biome = biome;
         plant.m_tolerateCold = false;
         plant.m_tolerateHeat = false;
         plant.m_attachDistance = 0f;

@@ -202,7 +202,7 @@ namespace FarmingTools.Tests
         }
 
         /// <summary>The README's start command, run from a working folder of its own.</summary>
-        private static string Start(string dir, params string[] args)
+        internal static string Start(string dir, params string[] args)
         {
             var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true, UseShellExecute = false };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "FarmingTools.Example.dll"));
