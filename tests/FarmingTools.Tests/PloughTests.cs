@@ -11,24 +11,19 @@ namespace FarmingTools.Tests
     {
         private static int _lane;
 
+        /// <summary>A plough in a lane of its own on untouched meadow, facing +z, and the player beside it.</summary>
         private static (Player Player, Plough Plough, Vagon Vagon) Place()
         {
             var (plough, v) = TestWorld.Place<Plough>("ft_plough", new Vector3(-200f + 16f * _lane++, 0f, 60f));
             return (TestWorld.Player, plough, v);
         }
 
-        private static void Hitch(Player p, Vagon v) => TestWorld.Hitch(v);
-
-        private static void Walk(Player p, float seconds, float forward = 1f) => TestWorld.Walk(seconds, forward);
-
-        private static bool Cultivated(Vector3 p) => TestWorld.Cultivated(p);
-
         /// <summary>Fraction of the line from a to b, at this offset beside it, that is cultivated.</summary>
         private static float Share(Vector3 a, Vector3 b, float side)
         {
             int n = 0, good = 0;
             for (float t = 0.1f; t <= 0.9f; t += 0.05f, n++)
-                if (Cultivated(Vector3.Lerp(a, b, t) + Vector3.right * side)) good++;
+                if (TestWorld.Cultivated(Vector3.Lerp(a, b, t) + Vector3.right * side)) good++;
             return (float)good / n;
         }
 
@@ -36,7 +31,7 @@ namespace FarmingTools.Tests
         public void UseHitchesAndUnhitchesAndTheHoverTextSaysSo()
         {
             var (p, plough, v) = Place();
-            Hitch(p, v);
+            TestWorld.Hitch(v);
             Assert.True(v.IsAttached());
             Assert.Same(p, plough.LocalPuller());
             var loc = Localization.instance;
@@ -71,7 +66,7 @@ namespace FarmingTools.Tests
             Assert.Equal(Plough.Lifted, plough.Mode);
 
             // Where the player may not build, the mode stays.
-            var ward = Ward(plough.transform.position, 5f);
+            var ward = TestWorld.Ward(plough.transform.position, 5f);
             v.Interact(p, false, true);
             Assert.Equal(Plough.Lifted, plough.Mode);
             Object.Destroy(ward);
@@ -82,14 +77,14 @@ namespace FarmingTools.Tests
         public void PulledLoweredItCultivatesAStripBehindAtAStaminaCostAndTrainsFarming()
         {
             var (p, plough, v) = Place();
-            Hitch(p, v);
+            TestWorld.Hitch(v);
             plough.SwitchMode();
             float stamina = p.GetStamina();
             var farming = p.GetSkills().GetSkill(Skills.SkillType.Farming);
             farming.m_level = 50f;
             farming.m_accumulator = 0f;
             Vector3 a = plough.WorkCenter;
-            Walk(p, 2f);
+            TestWorld.Walk(2f);
             Vector3 b = plough.WorkCenter;
             float walked = Utils.DistanceXZ(a, b);
             Assert.InRange(walked, 6f, 9f);
@@ -111,8 +106,8 @@ namespace FarmingTools.Tests
             using (TestWorld.Set(Cfg.PloughStamina, 0f))
             {
                 float before = p.GetStamina();
-                Walk(p, 1f, -1f);
-                Walk(p, 0.8f);
+                TestWorld.Walk(1f, -1f);
+                TestWorld.Walk(0.8f);
                 Assert.True(p.GetStamina() >= before);
                 Assert.Equal(gained, farming.m_accumulator, 4);
             }
@@ -122,9 +117,9 @@ namespace FarmingTools.Tests
         public void LiftedStandingOrBackingItCultivatesNothing()
         {
             var (p, plough, v) = Place();
-            Hitch(p, v);
+            TestWorld.Hitch(v);
             Vector3 a = plough.WorkCenter;
-            Walk(p, 1f);
+            TestWorld.Walk(1f);
             Vector3 b = plough.WorkCenter;
             Assert.True(Utils.DistanceXZ(a, b) > 3f);
             Assert.Equal(0f, Share(a, b, 0f));
@@ -132,11 +127,11 @@ namespace FarmingTools.Tests
             plough.SwitchMode();
             float stamina = p.GetStamina();
             TestWorld.Run(1f);
-            Walk(p, 0.8f, -1f);
+            TestWorld.Walk(0.8f, -1f);
             Vector3 c = plough.WorkCenter;
             Assert.True(Utils.DistanceXZ(b, c) > 2f);
             Assert.Equal(0f, Share(b, c, 0f));
-            Assert.False(Cultivated(b));
+            Assert.False(TestWorld.Cultivated(b));
             Assert.True(p.GetStamina() >= stamina);
         }
 
@@ -144,23 +139,23 @@ namespace FarmingTools.Tests
         public void ShortOfStaminaItStopsUntilTheRecoverLevelIsBack()
         {
             var (p, plough, v) = Place();
-            Hitch(p, v);
+            TestWorld.Hitch(v);
             plough.SwitchMode();
             p.UseStamina(p.GetStamina() - 0.2f);
             Vector3 a = plough.WorkCenter;
-            var log = TestWorld.LogOf(() => Walk(p, 0.5f));
+            var log = TestWorld.LogOf(() => TestWorld.Walk(0.5f));
             Vector3 b = plough.WorkCenter;
             Assert.Contains(log, l => l.Contains("[Message] Too tired to plough."));
             Assert.Equal(0f, Share(a, b, 0f));
 
             // Enough for a step, but short of the recover level: still too tired.
             p.AddStamina(5f - p.GetStamina());
-            Walk(p, 0.5f);
+            TestWorld.Walk(0.5f);
             Vector3 c = plough.WorkCenter;
             Assert.Equal(0f, Share(b, c, 0f));
 
             p.AddStamina(12f - p.GetStamina());
-            Walk(p, 0.8f);
+            TestWorld.Walk(0.8f);
             Assert.True(Share(c, plough.WorkCenter, 0f) > 0.5f);
         }
 
@@ -168,20 +163,20 @@ namespace FarmingTools.Tests
         public void OnAnothersWardItSaysSoAndLeavesTheGround()
         {
             var (p, plough, v) = Place();
-            Hitch(p, v);
+            TestWorld.Hitch(v);
             plough.SwitchMode();
-            GameObject ward = Ward(plough.transform.position + new Vector3(0f, 0f, 9f), 3f);
+            GameObject ward = TestWorld.Ward(plough.transform.position + new Vector3(0f, 0f, 9f), 3f);
             Vector3 a = plough.WorkCenter;
-            var log = TestWorld.LogOf(() => Walk(p, 4f));
+            var log = TestWorld.LogOf(() => TestWorld.Walk(4f));
             Vector3 b = plough.WorkCenter;
             Assert.Contains(log, l => l.Contains("[Message] This land is warded."));
             // No share works inside the ward, so only its rim, within a share's paint radius, may be touched.
             Vector3 centre = ward.transform.position;
             for (float dz = -1.9f; dz <= 1.9f; dz += 0.2f)
                 for (float dx = -0.8f; dx <= 0.8f; dx += 0.4f)
-                    Assert.False(Cultivated(centre + new Vector3(dx, 0f, dz)));
-            Assert.True(Cultivated(centre - new Vector3(0f, 0f, 5f)));
-            Assert.True(Cultivated(centre + new Vector3(0f, 0f, 5f)));
+                    Assert.False(TestWorld.Cultivated(centre + new Vector3(dx, 0f, dz)));
+            Assert.True(TestWorld.Cultivated(centre - new Vector3(0f, 0f, 5f)));
+            Assert.True(TestWorld.Cultivated(centre + new Vector3(0f, 0f, 5f)));
             Assert.True(b.z > centre.z + 6f);
             Object.Destroy(ward);
             TestWorld.Run(0.1f);
@@ -191,9 +186,9 @@ namespace FarmingTools.Tests
         public void AJumpReanchorsWithoutWorkingTheGroundBetween()
         {
             var (p, plough, v) = Place();
-            Hitch(p, v);
+            TestWorld.Hitch(v);
             plough.SwitchMode();
-            Walk(p, 0.5f);
+            TestWorld.Walk(0.5f);
             Vector3 a = plough.WorkCenter;
             plough.transform.position += new Vector3(0f, 0f, 6f);
             p.TeleportTo(p.transform.position + new Vector3(0f, 0f, 6f), p.transform.rotation, false);
@@ -201,10 +196,8 @@ namespace FarmingTools.Tests
             Assert.True(v.IsAttached());
             Vector3 b = plough.WorkCenter;
             Assert.Equal(0f, Share(a + new Vector3(0f, 0f, 1.2f), b - new Vector3(0f, 0f, 1.2f), 0f));
-            Walk(p, 0.8f);
+            TestWorld.Walk(0.8f);
             Assert.True(Share(b, plough.WorkCenter, 0f) > 0.5f);
         }
-
-        private static GameObject Ward(Vector3 at, float radius) => TestWorld.Ward(at, radius);
     }
 }
