@@ -68,7 +68,7 @@ namespace FarmingTools.Tests
             public void Dispose()
             {
                 P.UnequipItem(Bag);
-                Inv.GetAllItems().Remove(Bag);
+                Inv.RemoveItem(Bag, 1);
                 ZoneSystem.instance.m_globalKeys.Remove("NoBuildCost");
                 Stock(_seeds);
                 TestWorld.Run(0.1f);
@@ -170,7 +170,7 @@ namespace FarmingTools.Tests
                 P.UnequipItem(cultivator);
             }
             Assert.Null(P.m_placementGhost);
-            Inv.GetAllItems().Remove(cultivator);
+            Inv.RemoveItem(cultivator, 1);
         }
 
         [Fact]
