@@ -47,7 +47,7 @@ namespace FarmingTools.Visual
                 // the first and closes the loop.
                 Vector2 p = sec[i], q = sec[(i + 1) % n];
                 Vector2 e = (q - p).normalized;
-                var nrm = new Vector3(0, -e.x, e.y);
+                var nrm = new Vector3(0, -e.y, e.x);
                 // Section x becomes world Y and section y becomes world Z, and the sweep runs
                 // along world X from x0 to x1.
                 Vector3 a0 = new Vector3(x0, p.x, p.y), b0 = new Vector3(x0, q.x, q.y),

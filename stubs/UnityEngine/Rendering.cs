@@ -25,6 +25,9 @@ namespace UnityEngine
         [field: SerializeField] public IndexFormat indexFormat { get; set; }
 
         public int vertexCount => m_Vertices.Length;
+        public Vector3[] vertices => m_Vertices;
+        public Vector3[] normals => m_Normals;
+        public int[] triangles => m_Triangles.ToArray();
 
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); RecalculateBounds(); }
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();

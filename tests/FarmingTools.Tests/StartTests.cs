@@ -54,6 +54,18 @@ namespace FarmingTools.Tests
                 var meshes = model.GetComponentsInChildren<MeshFilter>(true);
                 Assert.NotEmpty(meshes);
                 Assert.All(meshes, m => Assert.True(m.sharedMesh.vertexCount > 0));
+                // A flat-shaded face (one normal at its three corners) has that normal square to it.
+                foreach (Mesh mesh in meshes.Select(f => f.sharedMesh))
+                {
+                    int[] tri = mesh.triangles;
+                    Vector3[] v = mesh.vertices, nrm = mesh.normals;
+                    for (int t = 0; t < tri.Length; t += 3)
+                    {
+                        Vector3 n = nrm[tri[t]], face = Vector3.Cross(v[tri[t + 1]] - v[tri[t]], v[tri[t + 2]] - v[tri[t]]);
+                        if (!n.Equals(nrm[tri[t + 1]]) || !n.Equals(nrm[tri[t + 2]]) || face.sqrMagnitude < 1e-10f) continue;
+                        Assert.True(Mathf.Abs(Vector3.Dot(n, face.normalized)) > 0.99f, $"{mesh.name}: face {t / 3} normal {n}");
+                    }
+                }
                 var materials = model.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial).ToList();
                 Assert.DoesNotContain(null, materials);
                 ownMaterials += materials.Count(m => m.name.StartsWith("FT_"));
