@@ -867,11 +867,11 @@ namespace FarmingTools.Dev
 
                 // The render works on a copy, switched on because the child may be inactive in the
                 // prefab, and the copy is destroyed afterwards.
-                GameObject pose = UnityEngine.Object.Instantiate(m.gameObject);
-                pose.SetActive(true);
+                GameObject copy = UnityEngine.Object.Instantiate(m.gameObject);
+                copy.SetActive(true);
                 try
                 {
-                    Sprite icon = RenderManager.Instance.Render(new RenderManager.RenderRequest(pose)
+                    Sprite icon = RenderManager.Instance.Render(new RenderManager.RenderRequest(copy)
                     {
                         Rotation = view,
                         Width = 1024,
@@ -891,7 +891,7 @@ namespace FarmingTools.Dev
                     _report.Add("render: " + name + " failed: " + e.Message);
                 }
 
-                UnityEngine.Object.Destroy(pose);
+                UnityEngine.Object.Destroy(copy);
                 // One render per frame.
                 yield return null;
             }
@@ -1116,13 +1116,13 @@ namespace FarmingTools.Dev
             // Tool behaviours.
             foreach (GameObject go in db.m_items)
             {
-                ItemDrop id2 = go != null ? go.GetComponent<ItemDrop>() : null;
-                if (id2 == null)
+                ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
+                if (id == null)
                 {
                     continue;
                 }
 
-                ItemDrop.ItemData.SharedData s = id2.m_itemData.m_shared;
+                ItemDrop.ItemData.SharedData s = id.m_itemData.m_shared;
                 if (s.m_buildPieces != null || (s.m_attack != null && s.m_attack.m_harvest)
                     || go.name.StartsWith("Staff") || go.name.Contains("Scythe") || go.name.Contains("Sickle"))
                 {
@@ -1731,11 +1731,10 @@ namespace FarmingTools.Dev
 
             yield return StartCoroutine(Hitch(p, pl));
             Check(v.IsAttached(), "plough: E hitches the plough like a cart");
-            // Mode 0 is shares lifted and 1 is lowered, as the checks read them.
-            Check(pl.Mode == 0, "plough: the shares start lifted");
+            Check(pl.Mode == Plough.Lifted, "plough: the shares start lifted");
             pl.SwitchMode();
             yield return new WaitForSeconds(0.3f);
-            Check(pl.Mode == 1, $"plough: shift+E lowers the shares (mode {pl.Mode})");
+            Check(pl.Mode == Plough.Lowered, $"plough: shift+E lowers the shares (mode {pl.Mode})");
 
             // Full stamina first, so the lowest value on the walk shows the plough's cost.
             p.AddStamina(999f);
@@ -1824,7 +1823,7 @@ namespace FarmingTools.Dev
             // Sampled 0.6 m either side of the lifted pass, after a 3 s walk. The check needs more
             // than 2 m of travel with under 10 % cultivated.
             float lifted = CultivatedShare(centerMid + dir * 1.5f, centerEnd2 - dir * 0.3f, -0.6f, 0.6f);
-            Check(pl.Mode == 0 && Utils.DistanceXZ(centerMid, centerEnd2) > 2f && lifted < 0.1f,
+            Check(pl.Mode == Plough.Lifted && Utils.DistanceXZ(centerMid, centerEnd2) > 2f && lifted < 0.1f,
                 $"plough: with the shares lifted nothing is ploughed ({lifted:P0} over {Utils.DistanceXZ(centerMid, centerEnd2):0.0} m)");
 
             yield return StartCoroutine(MainShot("plough_strip",
