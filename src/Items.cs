@@ -242,7 +242,7 @@ namespace FarmingTools
             // comes from the staff's own logic.
             harvest.m_attackType = Attack.AttackType.None;
             harvest.m_attackProjectile = null;
-            harvest.m_attackAnimation = "staff_fireball";
+            harvest.m_attackAnimation = StaffOfPlenty.CastAnim;
             // These costs are written once at registration; changes made later are applied through
             // StaffOfPlenty.ApplyConfig.
             harvest.m_attackEitr = Cfg.StaffEitr.Value;
@@ -252,7 +252,7 @@ namespace FarmingTools
             // Sowing: the secondary attack sows the radius around you and uses
             // its own eitr cost.
             var sow = harvest.Clone();
-            sow.m_attackAnimation = "staff_fireball";
+            sow.m_attackAnimation = StaffOfPlenty.CastAnim;
             sow.m_attackEitr = Cfg.StaffSowEitr.Value;
             sow.m_triggerEffect = Effects("vfx_Place_replant", "sfx_staff_elder_grow");
 

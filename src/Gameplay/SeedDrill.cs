@@ -200,7 +200,7 @@ namespace FarmingTools.Gameplay
                 if (why == "ward") Tell(puller, Lang.T("ft_msg_ward"), 4f);
                 // Only the fresh-neighbour block is temporary. Every other refusal is final for
                 // this spot on this lattice.
-                return why == "next to one just sown" ? Sowing.Later : Sowing.Never;
+                return why == Crops.JustSown ? Sowing.Later : Sowing.Never;
             }
 
             Inventory inv = m_box.GetInventory();

@@ -41,9 +41,8 @@ namespace FarmingTools.Gameplay
         /// <summary>Reap range. It grows with the Farming skill, from the base radius up to the master radius.</summary>
         public static float Radius(Player p)
         {
-            float base0 = Mathf.Lerp(Cfg.StaffRadius.Value, Cfg.StaffRadiusMaster.Value,
+            return Mathf.Lerp(Cfg.StaffRadius.Value, Cfg.StaffRadiusMaster.Value,
                 p.GetSkillFactor(Skills.SkillType.Farming));
-            return base0;
         }
 
         /// <summary>Whether the staff reaps this pickable. The exclude list wins, then come the include list and berry bushes, then wild food that respawns.</summary>
