@@ -184,8 +184,8 @@ namespace FarmingTools.Gameplay
                 // The prefab is measured rather than the instance, because a sapling instance is
                 // still scaled down.
                 var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(h) : null;
-                var asTree = prefab != null ? prefab.GetComponent<Plant>() : null;
-                room = SpacingOf(asTree != null ? asTree : plant);
+                var prefabPlant = prefab != null ? prefab.GetComponent<Plant>() : null;
+                room = SpacingOf(prefabPlant != null ? prefabPlant : plant);
             }
             else
             {
@@ -210,7 +210,7 @@ namespace FarmingTools.Gameplay
             int mask = SpaceMask;
             // Colliders are measured in the root's own space, so where the root happens to stand
             // in the world does not count.
-            var world = root.transform.worldToLocalMatrix;
+            var toRoot = root.transform.worldToLocalMatrix;
             foreach (var col in root.GetComponentsInChildren<Collider>(true))
             {
                 if (col == null || !col.enabled || (mask & (1 << col.gameObject.layer)) == 0)
@@ -218,7 +218,7 @@ namespace FarmingTools.Gameplay
                 if (col.isTrigger && !Physics.queriesHitTriggers)
                     continue;
 
-                var m = world * col.transform.localToWorldMatrix;
+                var m = toRoot * col.transform.localToWorldMatrix;
                 // The largest axis scale is used, which covers a sphere or capsule stretched
                 // unevenly.
                 var far = Mathf.Max(m.GetColumn(0).magnitude, Mathf.Max(m.GetColumn(1).magnitude, m.GetColumn(2).magnitude));

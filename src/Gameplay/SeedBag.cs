@@ -89,13 +89,13 @@ internal static class SeedBag
             var srcs = new List<(Mesh, Material[], Matrix4x4)>();
             // Each mesh is stored relative to the ghost, so the copies under offset roots line up
             // the same way the ghost does.
-            var inv = ghost.transform.worldToLocalMatrix;
+            var toGhost = ghost.transform.worldToLocalMatrix;
             foreach (var mr in ghost.GetComponentsInChildren<MeshRenderer>())
             {
                 var mf = mr.GetComponent<MeshFilter>();
                 if (mf == null || mf.sharedMesh == null || !mr.enabled) continue;
                 // Relative to the ghost's frame.
-                srcs.Add((mf.sharedMesh, mr.sharedMaterials, inv * mr.transform.localToWorldMatrix));
+                srcs.Add((mf.sharedMesh, mr.sharedMaterials, toGhost * mr.transform.localToWorldMatrix));
             }
             foreach (var off in Offsets(CropRoom.Pitch(crop.Spacing)))
             {

@@ -201,11 +201,11 @@ namespace FarmingTools.Visual
                 Beam(body, Mats.Iron, L(x, deck - 0.14f, -0.86f), L(x, 0.06f, -0.98f), 0.05f, 0.08f, 4f);
                 // Blade.
                 MeshKit.Box(body[Mats.Iron], L(x - 0.03f, 0.32f, -0.6f), new Vector3(0.016f, 0.48f, 0.12f), Quaternion.Euler(18f, 0, 0), 4f);
-                var secc = new List<Vector2> { new Vector2(x - 0.14f, -1.02f), new Vector2(x - 0.02f, -0.7f), new Vector2(x + 0.1f, -1.02f) };
+                var sharePoint = new List<Vector2> { new Vector2(x - 0.14f, -1.02f), new Vector2(x - 0.02f, -0.7f), new Vector2(x + 0.1f, -1.02f) };
                 // ExtrudeXZ takes a section in chassis coordinates, so the push by -o moves the
                 // result into the frame's local space, and Pop restores the state.
                 body.Push(-o, Quaternion.identity);
-                MeshKit.ExtrudeXZ(body[Mats.Iron], secc, -0.02f, 0.025f, 4f);
+                MeshKit.ExtrudeXZ(body[Mats.Iron], sharePoint, -0.02f, 0.025f, 4f);
                 body.Pop();
                 // Mouldboard plates.
                 MeshKit.Box(body[Mats.Iron], L(x + 0.10f, 0.14f, -0.98f), new Vector3(0.36f, 0.28f, 0.025f), Quaternion.Euler(-28f, 42f, -12f), 4f);
@@ -410,7 +410,7 @@ namespace FarmingTools.Visual
             // The reel is exposed apart from WorkFrame so it can be turned on its own.
             g.Reel = reel;
 
-            g.Solids.Add((new Vector3(0, 0.82f, -0.05f), new Vector3(1.5f, AxleY, 2.0f)));
+            g.Solids.Add((new Vector3(0, 0.82f, -0.05f), new Vector3(1.5f, 0.52f, 2.0f)));
             for (int s = -1; s <= 1; s += 2) g.Solids.Add((new Vector3(s * 0.61f, 0.82f, 1.60f), new Vector3(0.08f, 0.10f, 1.3f)));
             g.BoxCenter = new Vector3(0f, 0.84f, -0.05f);
             g.BoxSize = new Vector3(1.48f, 0.56f, 2.0f);
