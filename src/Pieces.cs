@@ -38,10 +38,10 @@ namespace FarmingTools
             SynchronizationManager.OnConfigurationSynchronized += (_, __) => ApplyConfig();
             // Every recipe or station edit re-applies all three implements, not just the one whose
             // entry changed.
-            foreach ((string, ConfigEntry<string>, ConfigEntry<string>) e in Entries)
+            foreach (var e in Entries)
             {
-                e.Item2.SettingChanged += (_, __) => ApplyConfig();
-                e.Item3.SettingChanged += (_, __) => ApplyConfig();
+                e.Recipe.SettingChanged += (_, __) => ApplyConfig();
+                e.Station.SettingChanged += (_, __) => ApplyConfig();
             }
         }
 

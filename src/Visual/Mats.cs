@@ -22,9 +22,9 @@ Rope=ropeSrc??Rope??Std("Rope",new Color(0.62f,0.52f,0.36f),0,0.05f);
 Leather=hideSrc!=null?Opaque(hideSrc,"Leather",Color.white,Leather):(Leather??Std("Leather",new Color(0.36f,0.22f,0.12f),0,0.2f));
 Ashwood=Tinted(dkSrc,"Ashwood",new Color(0.5f,0.42f,0.40f),Ashwood)??Ashwood??Std("Ashwood",new Color(0.18f,0.14f,0.13f),0,0.1f);
 Flametal=Tinted(ironSrc,"Flametal",new Color(1.25f,0.62f,0.40f),Flametal)??Flametal??Std("Flametal",new Color(0.55f,0.30f,0.20f),0.85f,0.5f);
-if((Object)Seed==null)Seed=Std("Seed",new Color(0.78f,0.64f,0.36f),0,0.25f);
+if(Seed==null)Seed=Std("Seed",new Color(0.78f,0.64f,0.36f),0,0.25f);
 // An earlier plain BlackMetal is replaced once iron appears; the colour is reapplied every call.
-if(ironSrc!=null){if((Object)BlackMetal==null||BlackMetal.name!="FT_BlackMetal_v")BlackMetal=new Material(ironSrc){name="FT_BlackMetal_v",hideFlags=HideFlags.DontUnloadUnusedAsset};BlackMetal.color=new Color(0.22f,0.23f,0.25f,1);}
+if(ironSrc!=null){if(BlackMetal==null||BlackMetal.name!="FT_BlackMetal_v")BlackMetal=new Material(ironSrc){name="FT_BlackMetal_v",hideFlags=HideFlags.DontUnloadUnusedAsset};BlackMetal.color=new Color(0.22f,0.23f,0.25f,1);}
 else if(BlackMetal==null)BlackMetal=Std("BlackMetal",new Color(0.16f,0.17f,0.18f),0.7f,0.35f);
 // Hide is not part of this check beyond hideSrc, and is still rebuilt below on this call.
 _vanilla=woodSrc!=null&&dkSrc!=null&&ironSrc!=null&&copperSrc!=null&&dvSrc!=null&&ropeSrc!=null&&hideSrc!=null;
@@ -65,7 +65,7 @@ s_moving[m]=moving;return moving;}
 static readonly System.Collections.Generic.Dictionary<Material,Material> s_moving=new System.Collections.Generic.Dictionary<Material,Material>();
 public static void MakeMoving(GameObject root){foreach(var r in root.GetComponentsInChildren<Renderer>(true)){if(r==null||r is ParticleSystemRenderer||r is LineRenderer)continue;
 // The array is a copy, so it is written back only when a slot changed.
-var src=r.sharedMaterials;bool changed=false;for(int i=0;i<src.Length;i++){var m=Moving(src[i]);if((Object)m!=(Object)src[i]){src[i]=m;changed=true;}}
+var src=r.sharedMaterials;bool changed=false;for(int i=0;i<src.Length;i++){var m=Moving(src[i]);if(m!=src[i]){src[i]=m;changed=true;}}
 if(changed)r.sharedMaterials=src;}}
 internal static bool Wobbles(Material m){if(m==null)return false;return m.IsKeywordEnabled("_VALUENOISEVERTEX_ON")||(m.HasProperty("_ValueNoiseVertex")&&m.GetFloat("_ValueNoiseVertex")>0f)||(m.HasProperty("_ValueNoise")&&m.GetFloat("_ValueNoise")>0f);}
 /// <summary>
